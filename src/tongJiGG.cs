@@ -57,9 +57,8 @@ namespace GARTETEC.Statistics.Biz
                     cmd.Connection = conn;
                     cmd.CommandText = string.Format("select AdTransferUrl from T_Advertisement where AdID ='{0}'",
                         iAdID);
-                    // If no advertisement has this ID, ExecuteScalar returns null and ToString
-                    // throws. A database NULL comes back as an empty string.
-                    string Url = (cmd.ExecuteScalar().ToString());
+                    // No advertisement with this ID and a NULL link both come back as an empty string.
+                    string Url = Convert.ToString(cmd.ExecuteScalar());
                     return Url;
                 }
             }
