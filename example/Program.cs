@@ -6,7 +6,7 @@ using GARTETEC.Statistics.Biz;
 namespace GARTETEC.Statistics.Example
 {
     /// <summary>
-    /// Plays a web page's part: counts a visit, a search word and an ad view, then prints the ad's link.
+    /// Plays a web page's part.
     /// </summary>
     public static class Program
     {

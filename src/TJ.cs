@@ -22,15 +22,17 @@ namespace GARTETEC.Statistics.Biz
             using (SqlConnection conn = DBConnection.GetConnection())
             {
                 conn.Open();
+                using (SqlTransaction tran = conn.BeginTransaction())
                 using (SqlCommand cmd = new SqlCommand())
                 {
                     cmd.Connection = conn;
+                    cmd.Transaction = tran;
                     // The day key is today's short date string in the server culture, and it must
                     // match the format used when the row was inserted.
-                    cmd.CommandText = "select PvDateTime from T_PageVisitNum where PvDateTime='" + DateTime.Now.ToShortDateString() + "'and PvUrl=@PvUrl";
+                    cmd.CommandText = "select PvDateTime from T_PageVisitNum with (updlock, holdlock) where PvDateTime='" + DateTime.Now.ToShortDateString() + "'and PvUrl=@PvUrl";
                     cmd.Parameters.AddWithValue("@PvUrl", url ?? string.Empty);
-                    // The select and then the insert or update are separate commands with no
-                    // transaction, so two requests at the same moment can both find no row.
+                    // The select locks the day's row, or the gap for it, until the commit, so a second
+                    // request at the same moment waits and then finds the row.
                     if (String.IsNullOrEmpty(Convert.ToString(cmd.ExecuteScalar())))
                     {
                         cmd.CommandText = string.Format("insert into T_PageVisitNum (PvUrl,PvNum,PvDateTime) values(@PvUrl,'{0}','{1}')",
@@ -43,6 +45,7 @@ namespace GARTETEC.Statistics.Biz
                         cmd.CommandText = string.Format("update T_PageVisitNum set PvNum=PvNum+1 where PvDateTime ='{0}' and PvUrl=@PvUrl", DateTime.Now.ToShortDateString());
                         cmd.ExecuteNonQuery();
                     }
+                    tran.Commit();
                 }
             }
         }

@@ -21,12 +21,14 @@ namespace GARTETEC.Statistics.Biz
             using (SqlConnection conn = DBConnection.GetConnection())
             {
                 conn.Open();
+                using (SqlTransaction tran = conn.BeginTransaction())
                 using (SqlCommand cmd = new SqlCommand())
                 {
                     cmd.Connection = conn;
+                    cmd.Transaction = tran;
                     // The day key is today's date as text in the server's current culture short
                     // date format, so rows only match while that format stays the same.
-                    cmd.CommandText = "select SwDateTime from T_SearchWord where SwDateTime='" + DateTime.Now.ToShortDateString() + "'and SwName=@SwName";
+                    cmd.CommandText = "select SwDateTime from T_SearchWord with (updlock, holdlock) where SwDateTime='" + DateTime.Now.ToShortDateString() + "'and SwName=@SwName";
                     cmd.Parameters.AddWithValue("@SwName", strWord ?? string.Empty);
                     // A missing row and a null SwDateTime both read as empty here, so either one
                     // leads to an insert.
@@ -43,6 +45,7 @@ namespace GARTETEC.Statistics.Biz
                         cmd.CommandText = "Update T_SearchWord set SwNum=SwNum+1 where SwDateTime='" + DateTime.Now.ToShortDateString() + "'and SwName=@SwName";
                         cmd.ExecuteNonQuery();
                     }
+                    tran.Commit();
 
                 }
             }

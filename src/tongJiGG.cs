@@ -21,12 +21,14 @@ namespace GARTETEC.Statistics.Biz
             using (SqlConnection conn = DBConnection.GetConnection())
             {
                 conn.Open();
+                using (SqlTransaction tran = conn.BeginTransaction())
                 using (SqlCommand cmd = new SqlCommand())
                 {
                     cmd.Connection = conn;
+                    cmd.Transaction = tran;
                     // The day key is today's short date in the server culture, and iAdID is an
                     // int, so only digits and a sign go into the text.
-                    cmd.CommandText = "select AdDateTime from T_AdViewNum where AdDateTime ='" + DateTime.Now.ToShortDateString() + "'and AdID='" + iAdID + "'";
+                    cmd.CommandText = "select AdDateTime from T_AdViewNum with (updlock, holdlock) where AdDateTime ='" + DateTime.Now.ToShortDateString() + "'and AdID='" + iAdID + "'";
                     if (String.IsNullOrEmpty(Convert.ToString(cmd.ExecuteScalar())))
                     {
                         cmd.CommandText = string.Format("insert into T_AdViewNum (AdID,AdNum,AdDateTime) values('{0}','{1}','{2}')",
@@ -38,6 +40,7 @@ namespace GARTETEC.Statistics.Biz
                         cmd.CommandText = string.Format("update T_AdViewNum set AdNum=AdNum+1 where AdDateTime ='{0}' and AdID='{1}'", DateTime.Now.ToShortDateString(), iAdID);
                         cmd.ExecuteNonQuery();
                     }
+                    tran.Commit();
                 }
             }
         }

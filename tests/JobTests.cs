@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using System.IO;
+using System.Threading.Tasks;
 using System.Web;
 using Xunit;
 
@@ -39,11 +40,10 @@ namespace GARTETEC.Statistics.Biz.Tests
         public void TJUrlCountsEachUrlPerDay()
         {
             string url = "http://localhost/" + Guid.NewGuid() + ".aspx";
-            Visit(url);
-            Visit(url);
+            Parallel.For(0, 8, i => Visit(url));
             Visit(url + "x");
             string sql = "select PvNum from T_PageVisitNum where PvUrl=@p0 and PvDateTime=@p1";
-            Assert.Equal("2", Scalar(sql, url, Today));
+            Assert.Equal("8", Scalar(sql, url, Today));
             Assert.Equal("1", Scalar(sql, url + "x", Today));
         }
 
@@ -51,18 +51,16 @@ namespace GARTETEC.Statistics.Biz.Tests
         public void TJSearchwordCountsAWordPerDay()
         {
             string word = Guid.NewGuid().ToString();
-            new TjSearchWord().TJSearchword(word);
-            new TjSearchWord().TJSearchword(word);
-            Assert.Equal("2", Scalar("select SwNum from T_SearchWord where SwName=@p0 and SwDateTime=@p1", word, Today));
+            Parallel.For(0, 8, i => new TjSearchWord().TJSearchword(word));
+            Assert.Equal("8", Scalar("select SwNum from T_SearchWord where SwName=@p0 and SwDateTime=@p1", word, Today));
         }
 
         [Fact]
         public void TjAdCountsAnAdPerDay()
         {
             int id = Guid.NewGuid().GetHashCode();
-            new tongjiGG().TjAd(id);
-            new tongjiGG().TjAd(id);
-            Assert.Equal("2", Scalar("select AdNum from T_AdViewNum where AdID=@p0 and AdDateTime=@p1", id, Today));
+            Parallel.For(0, 8, i => new tongjiGG().TjAd(id));
+            Assert.Equal("8", Scalar("select AdNum from T_AdViewNum where AdID=@p0 and AdDateTime=@p1", id, Today));
         }
 
         [Fact]

@@ -56,6 +56,22 @@ void Serve(NetworkStream s)
             {
                 w.Write(Rpc(d));
             }
+            else if (type == 14)
+            {
+                // Transaction manager: begin (5) holds the database until commit or rollback.
+                int request = d[BitConverter.ToInt32(d, 0)];
+                if (request == 5)
+                {
+                    Monitor.Enter(db);
+                }
+                w.Write(new byte[] { 0xE3, 11, 0, (byte)(request + 3) });
+                w.Write(new byte[] { 0, 8, 1, 0, 0, 0, 0, 0, 0, 0, 0 }, request == 5 ? 1 : 0, 10);
+                w.Write(Run(new[] { "begin", "", "commit", "rollback" }[request - 5], new(), 0xFD));
+                if (request != 5)
+                {
+                    Monitor.Exit(db);
+                }
+            }
             var head = new byte[] { 4, 1, (byte)((o.Length + 8) >> 8), (byte)(o.Length + 8), 0, 0, 1, 0 };
             s.Write(head.Concat(o.ToArray()).ToArray());
         }
@@ -120,7 +136,6 @@ byte[] Rpc(byte[] d)
 /// <summary>Runs SQL on SQLite and gives its rows, or its error, as TDS tokens.</summary>
 byte[] Run(string sql, List<(string Name, object Value)> values, byte done)
 {
-    Console.WriteLine(sql);
     var o = new MemoryStream();
     var w = new BinaryWriter(o);
     lock (db)
@@ -128,7 +143,7 @@ byte[] Run(string sql, List<(string Name, object Value)> values, byte done)
         try
         {
             using var cmd = db.CreateCommand();
-            cmd.CommandText = sql;
+            cmd.CommandText = sql.Replace(" with (updlock, holdlock)", "");
             foreach (var (name, value) in values)
             {
                 cmd.Parameters.AddWithValue(name, value);
@@ -161,7 +176,6 @@ byte[] Run(string sql, List<(string Name, object Value)> values, byte done)
         }
         catch (SqliteException e)
         {
-            Console.WriteLine(e.Message);
             o.SetLength(0);
             var text = Encoding.Unicode.GetBytes(e.Message);
             w.Write((byte)0xAA);
