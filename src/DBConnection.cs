@@ -3,7 +3,6 @@ using System.Web.Configuration;
 
 namespace GARTETEC.Statistics.Biz
 {
-    //GARTETEC.Statistics.Biz.DBConnection
     public class DBConnection
     {
         public DBConnection()

@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 
 namespace GARTETEC.Statistics.Biz
 {
-    //GARTETEC.Statistics.Biz.TjSearchWord
     public class TjSearchWord
     {
         public TjSearchWord()

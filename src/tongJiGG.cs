@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 
 namespace GARTETEC.Statistics.Biz
 {
-    //GARTETEC.Statistics.Biz.tongjiGG
     public class tongjiGG
     {
         public tongjiGG()
