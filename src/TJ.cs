@@ -16,8 +16,7 @@ namespace GARTETEC.Statistics.Biz
         /// </summary>
         public void TJUrl(HttpContext context)
         {
-            HttpRequest request = context.Request;
-            string url = request.Url.ToString();
+            string url = context.Request.Url.ToString();
             using (SqlConnection conn = DBConnection.GetConnection())
             {
                 conn.Open();

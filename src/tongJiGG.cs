@@ -60,8 +60,7 @@ namespace GARTETEC.Statistics.Biz
                     cmd.CommandText = string.Format("select AdTransferUrl from T_Advertisement where AdID ='{0}'",
                         iAdID);
                     // No advertisement with this ID and a NULL link both come back as an empty string.
-                    string Url = Convert.ToString(cmd.ExecuteScalar());
-                    return Url;
+                    return Convert.ToString(cmd.ExecuteScalar());
                 }
             }
         }
